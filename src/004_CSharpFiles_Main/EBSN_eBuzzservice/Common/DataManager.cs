@@ -17,7 +17,7 @@ namespace eBuzz.Common
 
         #endregion
 
-        #region Public Methods
+        #region Internal Methods
 
         internal static DataRowCollection GetRows(string strQuery)
         {

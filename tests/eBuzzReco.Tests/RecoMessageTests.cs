@@ -131,6 +131,10 @@ namespace eBuzz.Tests
                 + "IsActive value is invalid, Reco End DateTime is invalid date or date format is invalid, "
                 + "U9999:G9 are invalid User Ids or User details not found", LogRemarksSince(iLastLogId));
             Assert.Equal(0, CountRecos("10122026010009AA"));
+
+            iLastLogId = LastLogId();
+            Process("~@~###~1$2$9|Buy call", false);
+            Assert.Equal("Index was outside the bounds of the array.", LogRemarksSince(iLastLogId));
         }
 
         [Fact]

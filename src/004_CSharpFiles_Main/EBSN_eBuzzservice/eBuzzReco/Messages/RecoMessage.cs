@@ -718,6 +718,17 @@ namespace eBuzz.Messages
             catch (Exception ex)
             {
                 LogWriter.WriteErrorLog("RecoMessage.cs", "RecoMessage", "ProcessMessage", ex.ToString());
+                bValidMessage = false;
+                ErrorMsg.Append(ex.Message).Append(", ");
+                enrichedMsg.MessageContent = strMessageContent;
+                try
+                {
+                    handleValidationMessage(enrichedMsg, ErrorMsg);
+                }
+                catch (Exception exLog)
+                {
+                    LogWriter.WriteErrorLog("RecoMessage.cs", "RecoMessage", "ProcessMessage", exLog.ToString());
+                }
             }
             return (enrichedMsg);
         }

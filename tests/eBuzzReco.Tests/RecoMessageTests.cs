@@ -70,12 +70,16 @@ namespace eBuzz.Tests
         [Fact]
         public void BroadcastOnlyAndSmsEmailOnly_SubRecoStoresItsMaster()
         {
-            eBuzzMessage oBroadcast = Process("~@~###~" + WithField(strSampleReco, 0, "9"), true);
+            string strStoredQuery = "SELECT count(*) FROM Recommendations WHERE sRecoId = '10122026010002AA' AND sScripDesc = 'M&M <EQ>' AND nToken = 0";
+            int iStoredBroadcast = Convert.ToInt32(Query(strStoredQuery)[0][0]);
+            string strBroadcast = WithField(WithField(WithField(WithField(strSampleReco, 0, "9"), 5, "0002"), 8, "1$"), 9, "M&M <EQ>");
+            eBuzzMessage oBroadcast = Process("~@~###~" + strBroadcast, true);
             Assert.Equal(new[] { 9 }, oBroadcast.PreferredChannelIds);
             Assert.Equal("Buy call", oBroadcast.Subject);
             Assert.StartsWith("RECO|", oBroadcast.MessageContent);
             Assert.Null(oBroadcast.SubscribedUsers);
             Assert.Null(oBroadcast.ChildMessage);
+            Assert.Equal(iStoredBroadcast + 1, Convert.ToInt32(Query(strStoredQuery)[0][0]));
 
             int iStored = CountRecos("10122026010001AB");
             eBuzzMessage oSmsEmail = Process("~@~###~" + WithField(WithField(strSampleReco, 0, "1$2"), 6, "AB"), true);

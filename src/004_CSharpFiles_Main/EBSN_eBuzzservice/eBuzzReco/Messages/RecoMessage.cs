@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Messaging;
+using System.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -370,18 +371,18 @@ namespace eBuzz.Messages
                 {
                     sbLogFormat.Append(strScrips).Append('|');
                     var strInfo = strScrips.Split('$');
-                    if ((strInfo[0] != null || strInfo[0] != ""))
+                    if ((strInfo[0] != null && strInfo[0] != ""))
                     {
                         RecoDataObj.nMapMktSegId = Convert.ToInt32(strInfo[0]);
                     }
 
-                    if ((strInfo[1] != null || strInfo[1] != ""))
+                    if ((strInfo.Length > 1) && (strInfo[1] != null && strInfo[1] != ""))
                     {
                         RecoDataObj.nToken = Convert.ToInt32(strInfo[1]);
                     }
 
                     var strSymbolInfo = view_data[posReserved1].Trim().Split('$');
-                    if ((strSymbolInfo.Length > 0) && (strSymbolInfo[0] != null || strSymbolInfo[0] != ""))
+                    if ((strSymbolInfo.Length > 0) && (strSymbolInfo[0] != null && strSymbolInfo[0] != ""))
                     {
                         RecoDataObj.strSymbol = Convert.ToString(strSymbolInfo[0]);
                     }
@@ -389,7 +390,7 @@ namespace eBuzz.Messages
                     {
                         RecoDataObj.strSymbol = "";
                     }
-                    if ((strSymbolInfo.Length > 1) && (strSymbolInfo[1] != null || strSymbolInfo[1] != ""))
+                    if ((strSymbolInfo.Length > 1) && (strSymbolInfo[1] != null && strSymbolInfo[1] != ""))
                     {
                         RecoDataObj.strCompanyName = Convert.ToString(strSymbolInfo[1]);
                     }
@@ -737,31 +738,31 @@ namespace eBuzz.Messages
         {
             string strReco = "";
             strReco += "<Recommendations><RecoInfo>";
-            strReco += "<sRecoId>" + RecoDataObj.sRecoId + "</sRecoId>";
-            strReco += "<sMasterId>" + RecoDataObj.sParentRecoId + "</sMasterId>";
+            strReco += "<sRecoId>" + SecurityElement.Escape(RecoDataObj.sRecoId) + "</sRecoId>";
+            strReco += "<sMasterId>" + SecurityElement.Escape(RecoDataObj.sParentRecoId) + "</sMasterId>";
             strReco += "<nMarketSegmentId>" + RecoDataObj.nMapMktSegId + "</nMarketSegmentId>";
             strReco += "<nToken>" + RecoDataObj.nToken + "</nToken>";
             strReco += "<nRecoType>" + RecoDataObj.nRecoType + "</nRecoType>";
             strReco += "<nSubType>" + RecoDataObj.nRecoSubType + "</nSubType>";
-            strReco += "<sScripDesc>" + RecoDataObj.sScripInfo + "</sScripDesc>";
+            strReco += "<sScripDesc>" + SecurityElement.Escape(RecoDataObj.sScripInfo) + "</sScripDesc>";
             strReco += "<dEndTime>" + RecoDataObj.sRecoEndDate + "</dEndTime>";
             strReco += "<nMode>" + RecoDataObj.sMode + "</nMode>";
-            strReco += "<sEnteredBy>" + RecoDataObj.sSender + "</sEnteredBy>";
-            strReco += "<nEnteredPrice>" + RecoDataObj.fPrice + "</nEnteredPrice>";
-            strReco += "<nStopLossPrice>" + RecoDataObj.fSLPrice + "</nStopLossPrice>";
-            strReco += "<nSquareOffPrice>" + RecoDataObj.fSqOffPrice + "</nSquareOffPrice>";
-            strReco += "<nSquareOffPerc>" + RecoDataObj.sQty + "</nSquareOffPerc>";
-            strReco += "<sURL>" + RecoDataObj.strURL + "</sURL>";
-            strReco += "<sFormattedReco>" + RecoDataObj.FormattedText + "</sFormattedReco>";
+            strReco += "<sEnteredBy>" + SecurityElement.Escape(RecoDataObj.sSender) + "</sEnteredBy>";
+            strReco += "<nEnteredPrice>" + SecurityElement.Escape(RecoDataObj.fPrice) + "</nEnteredPrice>";
+            strReco += "<nStopLossPrice>" + SecurityElement.Escape(RecoDataObj.fSLPrice) + "</nStopLossPrice>";
+            strReco += "<nSquareOffPrice>" + SecurityElement.Escape(RecoDataObj.fSqOffPrice) + "</nSquareOffPrice>";
+            strReco += "<nSquareOffPerc>" + SecurityElement.Escape(RecoDataObj.sQty) + "</nSquareOffPerc>";
+            strReco += "<sURL>" + SecurityElement.Escape(RecoDataObj.strURL) + "</sURL>";
+            strReco += "<sFormattedReco>" + SecurityElement.Escape(RecoDataObj.FormattedText) + "</sFormattedReco>";
             strReco += "<sSource>" + RecoDataObj.sSource + "</sSource>";
             strReco += "<sMsgCatId>" + RecoDataObj.sMsgCats + "</sMsgCatId>";
             strReco += "<sCategoryId>" + RecoDataObj.sUserCats + "</sCategoryId>";
             strReco += "<sUsers>" + RecoDataObj.sUsers + "</sUsers>";
-            strReco += "<sMappingID>" + RecoDataObj.strMappingID + "</sMappingID>";
+            strReco += "<sMappingID>" + SecurityElement.Escape(RecoDataObj.strMappingID) + "</sMappingID>";
             strReco += "<dStartTime>" + RecoDataObj.sRecoStartDate + "</dStartTime>";
-            strReco += "<sSymbol>" + RecoDataObj.strSymbol + "</sSymbol>";
-            strReco += "<sCompanyName>" + RecoDataObj.strCompanyName + "</sCompanyName>";
-            strReco += "<sRecoTag>" + RecoDataObj.strRecoTag + "</sRecoTag>";
+            strReco += "<sSymbol>" + SecurityElement.Escape(RecoDataObj.strSymbol) + "</sSymbol>";
+            strReco += "<sCompanyName>" + SecurityElement.Escape(RecoDataObj.strCompanyName) + "</sCompanyName>";
+            strReco += "<sRecoTag>" + SecurityElement.Escape(RecoDataObj.strRecoTag) + "</sRecoTag>";
             strReco += "</RecoInfo></Recommendations>";
             Database oDataBase = DatabaseFactory.CreateDatabase(DataManager.WEBADMIN_CONN_STRING);
 

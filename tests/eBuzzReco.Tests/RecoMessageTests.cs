@@ -151,6 +151,14 @@ namespace eBuzz.Tests
 
             Assert.Equal("OLDRECO are invalid/System defined/inactive Message Category Codes, 7 are invalid User Category Ids, "
                 + "U1001 is invalid User detials format", LogRemarksSince(iLastLogId));
+
+            iLastLogId = LastLogId();
+            Process("~@~###~" + WithField(WithField(strSampleReco, 0, "7"), 7, "NOSUCH"), false);
+            Assert.Equal("Channel Id is invalid, NOSUCH are invalid/System defined/inactive Message Category Codes", LogRemarksSince(iLastLogId));
+
+            iLastLogId = LastLogId();
+            Process("~@~###~" + WithField(strSampleReco, 16, "101$2500"), false);
+            Assert.Equal("Message format is invalid", LogRemarksSince(iLastLogId));
         }
 
         #endregion

@@ -274,7 +274,14 @@ namespace eBuzz.Messages
                             strsMode = strsMode + ch[i] + "|";
                         }
                     }
-                    RecoDataObj.sMode = strsMode.Substring(0, strsMode.Length - 1);
+                    if (strsMode.Length > 0)
+                    {
+                        RecoDataObj.sMode = strsMode.Substring(0, strsMode.Length - 1);
+                    }
+                    else
+                    {
+                        ErrorMsg.Append("Channel Id is invalid, ");
+                    }
                 }
                 else
                 {
@@ -500,6 +507,10 @@ namespace eBuzz.Messages
                 else if (strMessageContent.Length > iMessageLength)
                 {
                     ErrorMsg.Append("Message is greater than ").Append(iMessageLength).Append(" characters, ");
+                }
+                else if (strMessageContent.Split('$').Length < 5 || !CommonMethods.IsNumeric(strMessageContent.Split('$')[0]))
+                {
+                    ErrorMsg.Append("Message format is invalid, ");
                 }
                 else
                 {
@@ -833,7 +844,7 @@ namespace eBuzz.Messages
             string MsgCatCode = "";
 
             var catIds = msgCatCodes.Trim().Split(',');
-            if (catIds.Length == 1 && catIds[0].Length != 0)
+            if (catIds.Length == 1 && MessageCatInfoList.ContainsKey(catIds[0]))
             {
                 MsgCatCode = catIds[0];
             }

@@ -257,9 +257,9 @@ namespace eBuzz.Messages
                 }
 
                 strsMode = "";
-                if (view_data[0].Trim().Length > 0)
+                if (view_data[posChannelIds].Trim().Length > 0)
                 {
-                    var ch = view_data[0].Trim().Split('$');
+                    var ch = view_data[posChannelIds].Trim().Split('$');
                     var ChInfo = from element in ChannelManager.ChannelInfoList.Values
                                  where (!element.IsInBound && element.IsActive)
                                  select element.ChannelId;
@@ -645,7 +645,7 @@ namespace eBuzz.Messages
                 enrichedMsg.PreferredUserCategories = null;
                 enrichedMsg.PreferredSMSVendor = string.Empty;
                 enrichedMsg.MessageContent = strMessageContent.ToString();
-                enrichedMsg.Subject = view_data[1].Trim();
+                enrichedMsg.Subject = view_data[posSendBy].Trim();
                 if (UserList.Count != 0)
                 {
                     enrichedMsg.SubscribedUsers = UserList.Values.ToArray();
@@ -655,7 +655,7 @@ namespace eBuzz.Messages
                     enrichedMsg.SubscribedUsers = null;
                 }
                 enrichedMsg.PreferredChannelIds = iChannelIds.ToArray();
-                if (iChannelIds.Contains(9))
+                if (iChannelIds.Contains((int)eBuzzChannels.Broadcast))
                 {
                     bBroadcastChannel = true;
                 }
@@ -796,8 +796,8 @@ namespace eBuzz.Messages
             };
 
             var chId = origMsg.PreferredChannelIds.ToList();
-            if (chId.Contains(9))
-                chId.Remove(9);
+            if (chId.Contains((int)eBuzzChannels.Broadcast))
+                chId.Remove((int)eBuzzChannels.Broadcast);
             Clonedata.PreferredChannelIds = chId.ToArray();
             Clonedata.MessageCategories = origMsg.MessageCategories;
             Clonedata.MessageCatCode = origMsg.MessageCatCode;

@@ -224,7 +224,7 @@ namespace eBuzz.Messages
                     }
                 }
 
-                LogWriter.WriteErrorLog("RecoMessage.cs", "RecoMessage.cs", "ParseMessage", "Request Msg : " + rawMsg.ToString());
+                LogWriter.WriteErrorLog("RecoMessage.cs", "RecoMessage.cs", "ParseMessage", "Request Msg : " + rawMsg);
                 view_data = rawMsg.Split('|');
 
                 enrichedMsg.SenderName = view_data[posSenderName].Trim().ToUpper();
@@ -391,7 +391,7 @@ namespace eBuzz.Messages
                     var strSymbolInfo = view_data[posReserved1].Trim().Split('$');
                     if ((strSymbolInfo.Length > 0) && (strSymbolInfo[0] != null && strSymbolInfo[0] != ""))
                     {
-                        RecoDataObj.strSymbol = Convert.ToString(strSymbolInfo[0]);
+                        RecoDataObj.strSymbol = strSymbolInfo[0];
                     }
                     else
                     {
@@ -399,7 +399,7 @@ namespace eBuzz.Messages
                     }
                     if ((strSymbolInfo.Length > 1) && (strSymbolInfo[1] != null && strSymbolInfo[1] != ""))
                     {
-                        RecoDataObj.strCompanyName = Convert.ToString(strSymbolInfo[1]);
+                        RecoDataObj.strCompanyName = strSymbolInfo[1];
                     }
                     else
                     {
@@ -644,7 +644,7 @@ namespace eBuzz.Messages
                 enrichedMsg.MessageCategories = null;
                 enrichedMsg.PreferredUserCategories = null;
                 enrichedMsg.PreferredSMSVendor = string.Empty;
-                enrichedMsg.MessageContent = strMessageContent.ToString();
+                enrichedMsg.MessageContent = strMessageContent;
                 enrichedMsg.Subject = view_data[posSendBy].Trim();
                 if (UserList.Count != 0)
                 {
@@ -681,7 +681,7 @@ namespace eBuzz.Messages
                     {
                         if ((bEmailChannel || bSMSChannel))
                         {
-                            enrichedMsg.MessageContent = strMessageContent.ToString();
+                            enrichedMsg.MessageContent = strMessageContent;
                             enrichedMsg.Subject = "Recommendation";
                         }
                     }
@@ -869,7 +869,7 @@ namespace eBuzz.Messages
                 }
                 else
                 {
-                    MessageContent = MessageContent.Replace("<Price>", Convert.ToString(RecoDataObj.fPrice));
+                    MessageContent = MessageContent.Replace("<Price>", RecoDataObj.fPrice);
 
                 }
                 if (sP == "T")
@@ -878,7 +878,7 @@ namespace eBuzz.Messages
                 }
                 else
                 {
-                    MessageContent = MessageContent.Replace("<SQPrice>", Convert.ToString(RecoDataObj.fSqOffPrice));
+                    MessageContent = MessageContent.Replace("<SQPrice>", RecoDataObj.fSqOffPrice);
                 }
                 if (sP_SL == "T")
                 {
@@ -886,10 +886,10 @@ namespace eBuzz.Messages
                 }
                 else
                 {
-                    MessageContent = MessageContent.Replace("<SLPrice>", Convert.ToString(RecoDataObj.fSLPrice));
+                    MessageContent = MessageContent.Replace("<SLPrice>", RecoDataObj.fSLPrice);
                 }
-                MessageContent = MessageContent.Replace("<QTY>", Convert.ToString(RecoDataObj.sQty));
-                MessageContent = MessageContent.Replace("<SCRIPINFO>", Convert.ToString(RecoDataObj.sScripInfo));
+                MessageContent = MessageContent.Replace("<QTY>", RecoDataObj.sQty);
+                MessageContent = MessageContent.Replace("<SCRIPINFO>", RecoDataObj.sScripInfo);
             }
             else
             {
@@ -913,10 +913,10 @@ namespace eBuzz.Messages
 
 
                 MessageContent = MessageContent.Replace("<Price>", strPrice);
-                MessageContent = MessageContent.Replace("<SLPrice>", Convert.ToString(RecoDataObj.fSLPrice));
-                MessageContent = MessageContent.Replace("<QTY>", Convert.ToString(RecoDataObj.sQty));
-                MessageContent = MessageContent.Replace("<SCRIPINFO>", Convert.ToString(RecoDataObj.sScripInfo));
-                MessageContent = MessageContent.Replace("<SQPrice>", Convert.ToString(RecoDataObj.fSqOffPrice));
+                MessageContent = MessageContent.Replace("<SLPrice>", RecoDataObj.fSLPrice);
+                MessageContent = MessageContent.Replace("<QTY>", RecoDataObj.sQty);
+                MessageContent = MessageContent.Replace("<SCRIPINFO>", RecoDataObj.sScripInfo);
+                MessageContent = MessageContent.Replace("<SQPrice>", RecoDataObj.fSqOffPrice);
             }
 
             LogWriter.WriteErrorLog("RecoMessage.cs", "RecoMessages", "ParseMessage", "RecoDataObj.FormattedText : " + MessageContent);

@@ -605,22 +605,22 @@ namespace eBuzz.Messages
 
                         }
 
-                        UserInfoKey temp;
-                        temp.UserId = arrInfo[0].Trim();
-                        temp.GroupId = arrInfo[1].Trim();
+                        UserInfoKey oUserKey;
+                        oUserKey.UserId = arrInfo[0].Trim();
+                        oUserKey.GroupId = arrInfo[1].Trim();
 
-                        if (SubscriptionLists["MSGCAT_ALL"].TryGetValue(temp, out UserInfo uTemp))
+                        if (SubscriptionLists["MSGCAT_ALL"].TryGetValue(oUserKey, out UserInfo oUserInfo))
                         {
-                            if (!UserList.ContainsKey(temp))
+                            if (!UserList.ContainsKey(oUserKey))
                             {
-                                userDetails.TryAdd(temp, uTemp);
+                                userDetails.TryAdd(oUserKey, oUserInfo);
                             }
 
                             lstUserList.Add(strUser);
                         }
                         else
                         {
-                            sbInvalid.Append(temp.UserId).Append(":").Append(temp.GroupId).Append(",");
+                            sbInvalid.Append(oUserKey.UserId).Append(":").Append(oUserKey.GroupId).Append(",");
                         }
 
                     }
@@ -839,7 +839,7 @@ namespace eBuzz.Messages
             bValidMessage = false;
         }
 
-        public string FormatMessage(string msgCatCodes, string defaultMsgCatCode, string NegSegmentsFlag)
+        public string FormatMessage(string msgCatCodes, string defaultMsgCatCode, string marketPriceFlags)
         {
             string MsgCatCode = "";
 
@@ -856,9 +856,9 @@ namespace eBuzz.Messages
             MessageCatInfoList.TryGetValue(MsgCatCode, out MessageCategoryInfo oMsgCatInfo);
             int ParCatId = oMsgCatInfo.MessageCategoryId;
             string MessageContent = dRecoMsgCatFormats[Tuple.Create(ParCatId, RecoDataObj.nRecoSubType)];
-            if (NegSegmentsFlag.Length > 0)
+            if (marketPriceFlags.Length > 0)
             {
-                var strDetails = NegSegmentsFlag.Split('$');
+                var strDetails = marketPriceFlags.Split('$');
                 String mP = strDetails[0];
                 String sP = strDetails[1];
                 String sP_SL = strDetails[2];
